@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json;
 using Renvetor.Crm.ApiClient.DelmarDtos;
+using Renvetor.Crm.ApiClient.LegacyDtos;
 
 namespace Renvetor.Crm.ApiClient;
 

@@ -28,7 +28,7 @@ public sealed class CrmClient : IDisposable
   public CrmClientTasksDelmar TasksDelmar { get; }
   public CrmClientMisc Misc { get; }
   public CrmClientUsersPeriods UsersPeriods { get; }
-  private string LoggedUserId => LoggedUser?.Id.ToString() ?? string.Empty;
+  private string LoggedUserId => LoggedUser?.UserId.ToString() ?? string.Empty;
   /// <summary>
   /// Counts as expired one minute early, so a token about to lapse is refreshed before use rather
   /// than rejected by the server.
@@ -96,7 +96,7 @@ public sealed class CrmClient : IDisposable
   {
   }
   
-  internal RestRequest CreateRequest(string endpoint, Method method)
+  internal RestRequest CreateRequest(string endpoint, Method method = Method.Get)
   {
     var request = new RestRequest(endpoint, method);
     request.AddHeader("User-Agent", UserAgent);

@@ -68,7 +68,7 @@ public class CrmClientTasks
     /// <returns><see cref="Task"/>.</returns>
     public Task<ICollection<JobDto>> GetMyJobsForDateAsync(DateTime date,
         CancellationToken cancellationToken = default)
-        => SearchJobsAsync(date, date, _crmClient.LoggedUser.Id, cancellationToken: cancellationToken);
+        => SearchJobsAsync(date, date, _crmClient.LoggedUser.UserId, cancellationToken: cancellationToken);
 
     /// <summary>
     /// Gets all jobs described by parameters.

@@ -85,7 +85,7 @@ public class CrmClientUsers
     {
         var request = _crmClient.CreateRequest("api/users/{userId}/supervisors");
         // Null falls back to the logged user, which must already be loaded or this throws.
-        userId ??= _crmClient.LoggedUser.Id;
+        userId ??= _crmClient.LoggedUser.UserId;
         request.AddUrlSegment("userId", userId.ToString()!);
 
         var result = await _crmClient.ExecuteRequestAsync(request, cancellationToken: cancellationToken).ConfigureAwait(false);
@@ -109,7 +109,7 @@ public class CrmClientUsers
         int offset = 0, int limit = 10, CancellationToken cancellationToken = default)
     {
         // Same fallback to the logged user as the supervisors lookup.
-        userId ??= _crmClient.LoggedUser.Id;
+        userId ??= _crmClient.LoggedUser.UserId;
         var request = _crmClient.CreateRequest("api/dailyreports");
         // Unlike SearchJobsAsync, dates are not truncated here, so whatever FormatDate keeps of
         // the time is sent.

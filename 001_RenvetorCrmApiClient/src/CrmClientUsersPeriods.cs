@@ -25,9 +25,8 @@ public class CrmClientUsersPeriods
         CancellationToken cancellationToken = default)
     {
         var request = _crmClient.CreateRequest("api/v1/search-periods/");
-        // The overlap range is sent as a bracketed pair, e.g. "[from,to]" followed by a closing
-        // parenthesis.
-        request.AddQueryParameter("period__overlap", $"[{CrmClient.FormatDate(dateFrom)},{CrmClient.FormatDate(dateTo)}])");
+        // The overlap range is sent as a bracketed pair, e.g. "[from,to]".
+        request.AddQueryParameter("period__overlap", $"[{CrmClient.FormatDate(dateFrom)},{CrmClient.FormatDate(dateTo)}]");
         // The end date is sent a second time as its own dateTo parameter.
         request.AddQueryParameter("dateTo", CrmClient.FormatDate(dateTo));
         if (userId is { Length: > 0 })
@@ -40,8 +39,8 @@ public class CrmClientUsersPeriods
         }
         if (branchId is { Length: > 0 })
         {
-            // Branch ids go out under the same key as work types, joined with commas.
-            request.AddQueryParameter("user__work_type__in", string.Join(',', branchId));
+            // Branch ids go out joined with commas.
+            request.AddQueryParameter("user__branch__in", string.Join(',', branchId));
         }
 
         var result = await _crmClient.ExecuteRequestAsync(request, true, cancellationToken: cancellationToken);

@@ -1,0 +1,10 @@
+namespace Renvetor.Crm.ApiClient.LegacyDtos;
+
+/// <summary>
+/// Employee status.
+/// </summary>
+public enum EmployeeStatus
+{
+    Active,
+    Fired,
+}

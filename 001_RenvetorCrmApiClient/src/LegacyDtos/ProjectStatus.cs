@@ -1,0 +1,10 @@
+namespace Renvetor.Crm.ApiClient.LegacyDtos;
+
+/// <summary>
+/// Project status.
+/// </summary>
+public enum ProjectStatus
+{
+    Active,
+    Closed,
+}
