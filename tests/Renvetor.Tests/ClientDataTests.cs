@@ -67,8 +67,8 @@ public class ClientDataTests
 
     Assert.Equal([monday.AddDays(-7), monday], weeks.Select(w => w.Week!.DateFrom));
     Assert.Equal([(10, 120)], weeks[0].Resources.Select(r => (r.ProjectId, r.SpentMinutes)));
-    Assert.Equal([(20, 90, 90), (8, 45, 0)], weeks[1].Resources.Select(r => (r.AssignedHours, r.SpentMinutes, r.SpentBillableMinutes)));
-    Assert.Equal("Release week", weeks[1].Resources[0].ProjectHoursAssignmentNotes![0].Notes!.Single().Text);
+    Assert.Equal([(8, 45, 0), (20, 90, 90)], weeks[1].Resources.Select(r => (r.AssignedHours, r.SpentMinutes, r.SpentBillableMinutes)));
+    Assert.Equal("Release week", weeks[1].Resources[1].ProjectHoursAssignmentNotes![0].Notes!.Single().Text);
     Assert.Empty((await client.ProjectsAssigned.GetProjectAssignedByWeeksAsync(monday, monday, null, 2, 10)).Single().Resources);
   }
 

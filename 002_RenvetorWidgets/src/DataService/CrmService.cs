@@ -42,7 +42,7 @@ namespace Renvetor.Widgets.DataService
         /// The configured user id takes precedence over the signed-in user. If neither is
         /// available, the queries below get a null user id.
         /// </summary>
-        private int? LoggedUserId => _settings.UserId ?? CrmClient.LoggedUser?.Id;
+        private int? LoggedUserId => _settings.UserId ?? CrmClient.LoggedUser?.UserId;
 
         /// <summary>
         /// Ctor.
@@ -103,12 +103,11 @@ namespace Renvetor.Widgets.DataService
         {
             _logger.LogDebug("Getting total jobs for user {UserId} and date {Date}.", _settings.UserId, date);
 
-            // The range runs from midnight of the given date to midnight of the next day. Both
-            // values have an unspecified DateTimeKind.
+            // The range is the given date alone, as a finish date is inclusive. The value has an
+            // unspecified DateTimeKind.
             var startOfDay = new DateTime(date.Year, date.Month, date.Day);
-            var nextDay = startOfDay + TimeSpan.FromDays(1);
 
-            var jobs = await CrmClient.Tasks.SearchJobsAsync(startOfDay, nextDay, LoggedUserId, cancellationToken: cancellationToken);
+            var jobs = await CrmClient.Tasks.SearchJobsAsync(startOfDay, startOfDay, LoggedUserId, cancellationToken: cancellationToken);
 
             return new CrmJobsModel
             {
@@ -132,7 +131,7 @@ namespace Renvetor.Widgets.DataService
             var assigned = (await CrmClient.ProjectsAssigned.GetProjectAssignedByWeeksAsync(
                     startOfWeek,
                     endOfWeek,
-                    resourceId: LoggedUserId,
+                    userId: LoggedUserId, workTypeId: null, projectId: null,
                     cancellationToken: cancellationToken))
                 .SelectMany(d => d.Resources);
 

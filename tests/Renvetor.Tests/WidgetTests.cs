@@ -1,0 +1,136 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Dashik.Sdk.Abstract;
+using Dashik.Sdk.Models;
+using Dashik.Sdk.Mvvm;
+using Microsoft.Extensions.Logging.Abstractions;
+using ReactiveUI.Avalonia;
+using ReactiveUI.Primitives;
+using Renvetor.Crm.ApiClient;
+using Renvetor.Crm.ApiClient.DelmarDtos;
+using Renvetor.Widgets;
+using Renvetor.Widgets.PlannerAssigned;
+using Renvetor.Widgets.TotalJobs;
+
+[assembly: AvaloniaTestApplication(typeof(Renvetor.Tests.WidgetTests))]
+
+namespace Renvetor.Tests;
+
+/// <summary>
+/// The widgets as the host drives them: InitializeAsync with a WidgetInitInfo, then UpdateAsync,
+/// against the CRM stand-in through its proxy.
+/// </summary>
+public class WidgetTests
+{
+  public static AppBuilder BuildAvaloniaApp() =>
+    AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI(_ => { });
+
+  private sealed class MvvmService : IMvvmService;
+
+  private static async Task<WidgetInitInfo> InitInfoAsync(CrmSettings settings, TokenDto? savedToken)
+  {
+    var context = new WidgetContext(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"));
+    if (savedToken != null)
+      await context.SetStateAsync(savedToken);
+    return new WidgetInitInfo(settings, context, new MainSettings { WebProxy = CrmServerFixture.Proxy });
+  }
+
+  private static async Task<TokenDto> SignedInTokenAsync()
+  {
+    using var client = await CrmServerFixture.SignInAsync();
+    return client.GetToken();
+  }
+
+  [AvaloniaFact]
+  public async Task TotalJobsSumsTodaysJobsOfTheSignedInUserOrTheSettingsUser()
+  {
+    using var widget = new TotalJobsWidget(new MvvmService(), NullLoggerFactory.Instance);
+    await widget.InitializeAsync(await InitInfoAsync(new CrmSettings(), await SignedInTokenAsync()));
+    await widget.UpdateAsync();
+    Assert.False(widget.ViewModel.RequireAuthorization);
+    Assert.Equal(TimeSpan.FromMinutes(135), widget.ViewModel.Spent);
+
+    using var bobs = new TotalJobsWidget(new MvvmService(), NullLoggerFactory.Instance);
+    await bobs.InitializeAsync(await InitInfoAsync(new CrmSettings { UserId = 2 }, await SignedInTokenAsync()));
+    await bobs.UpdateAsync();
+    Assert.Equal(TimeSpan.FromMinutes(30), bobs.ViewModel.Spent);
+  }
+
+  [AvaloniaFact]
+  public async Task PlannerListsThisWeeksProjectsMostAssignedFirst()
+  {
+    using var widget = new PlannerAssignedWidget(new MvvmService(), NullLoggerFactory.Instance);
+    await widget.InitializeAsync(await InitInfoAsync(new CrmSettings(), await SignedInTokenAsync()));
+    await widget.UpdateAsync();
+    Assert.Equal([("Apollo", 1.5m, 20m), ("Borealis", 0.75m, 8m)],
+      widget.ViewModel.Assigned.Select(a => (a.ProjectName, a.SpentHours, a.AssignedHours)));
+  }
+
+  [AvaloniaFact]
+  public async Task AuthorizeSavesTheTokensAndTheNextStartRestoresAndRefreshesThem()
+  {
+    var settings = new CrmSettings();
+    var initInfo = await InitInfoAsync(settings, null);
+    using (var widget = new TotalJobsWidget(new MvvmService(), NullLoggerFactory.Instance))
+    {
+      await widget.InitializeAsync(initInfo);
+      await widget.UpdateAsync();
+      var authorizeButton = widget.CreateControl(WidgetControlTarget.Dashboard, default).GetLogicalDescendants().OfType<Button>().Single();
+      Assert.True(authorizeButton.IsVisible);
+
+      var authorize = widget.ViewModel.Auth.Execute().ToTask();
+      await CrmServerFixture.BrowseSignInAsync(new CrmAuthenticator().GetAuthorizationUri(), "alice-password");
+      await authorize;
+      Assert.False(authorizeButton.IsVisible);
+      Assert.Equal(widget.ViewModel.CrmService.CrmClient.Token, (await initInfo.Context.GetStateAsync<TokenDto>())!.AccessToken);
+      await widget.UpdateAsync();
+      Assert.Equal(TimeSpan.FromMinutes(135), widget.ViewModel.Spent);
+    }
+
+    var saved = (await initInfo.Context.GetStateAsync<TokenDto>())!;
+    saved.Expires = DateTime.Now.AddMinutes(-5);
+    await initInfo.Context.SetStateAsync(saved);
+    using (var restarted = new PlannerAssignedWidget(new MvvmService(), NullLoggerFactory.Instance))
+    {
+      await restarted.InitializeAsync(initInfo);
+      Assert.False(restarted.ViewModel.RequireAuthorization);
+      Assert.NotEqual(saved.AccessToken, (await initInfo.Context.GetStateAsync<TokenDto>())!.AccessToken);
+    }
+  }
+
+  [AvaloniaFact]
+  public async Task RefusedSavedRefreshTokenLeavesTheAuthorizeButton()
+  {
+    using var widget = new TotalJobsWidget(new MvvmService(), NullLoggerFactory.Instance);
+    var expired = new TokenDto { AccessToken = "old", RefreshToken = "unknown", Expires = DateTime.Now.AddMinutes(-5) };
+    await Assert.ThrowsAsync<InvalidRefreshTokenCrmException>(async () => await widget.InitializeAsync(await InitInfoAsync(new CrmSettings(), expired)));
+    Assert.True(widget.ViewModel.RequireAuthorization);
+  }
+
+  [AvaloniaFact]
+  public async Task SettingsSectionWritesEachWidgetsSettings()
+  {
+    IWidget[] widgets = [new TotalJobsWidget(new MvvmService(), NullLoggerFactory.Instance), new PlannerAssignedWidget(new MvvmService(), NullLoggerFactory.Instance)];
+    foreach (var widget in widgets)
+    {
+      var settings = new CrmSettings { Token = "saved token" };
+      await widget.InitializeAsync(await InitInfoAsync(settings, null));
+      var section = ((IWidgetSettings)widget).GetSections().Single().CreateControl();
+      section.DataContext = widget;
+      var window = new Window { Content = section };
+      window.Show();
+
+      var textBoxes = section.GetLogicalDescendants().OfType<TextBox>().ToList();
+      textBoxes[0].Text = "bob";
+      textBoxes[1].Text = "bob-password";
+      section.GetLogicalDescendants().OfType<NumericUpDown>().Single().Value = 2;
+      Assert.Equal(("bob", "bob-password", 2), (settings.Login, settings.Password, settings.UserId));
+      Assert.Contains(section.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "saved token");
+      window.Close();
+      widget.Dispose();
+    }
+  }
+}
