@@ -141,7 +141,7 @@ public sealed class Store
   /// </summary>
   public JsonObject CalendarDay(JsonObject user, DateTime day)
   {
-    var exception = Branches.Where(b => b["branchId"]!.ToString() == user["branchId"]!.ToString())
+    var exception = Branches.Where(b => Int(b["branchId"]) == Int(user["branchId"]))
       .SelectMany(b => ((JsonArray?)b["holidays"] ?? []).Cast<JsonObject>())
       .FirstOrDefault(h => Date(h["date"]) == day);
     var period = Periods.FirstOrDefault(p => Int(p["user"]) == Int(user["userId"]) && InRange(day, Date(p["from"]), Date(p["to"])));

@@ -44,6 +44,21 @@ public class WidgetTests
     return client.GetToken();
   }
 
+  /// <summary>
+  /// Waits up to five seconds: the widgets' token handler saves the tokens and sets
+  /// RequireAuthorization after the call that raised it has returned.
+  /// </summary>
+  private static async Task<bool> EventuallyAsync(Func<Task<bool>> condition)
+  {
+    for (var attempt = 0; attempt < 50; attempt++)
+    {
+      if (await condition())
+        return true;
+      await Task.Delay(100);
+    }
+    return false;
+  }
+
   [AvaloniaFact]
   public async Task TotalJobsSumsTodaysJobsOfTheSignedInUserOrTheSettingsUser()
   {
@@ -84,20 +99,22 @@ public class WidgetTests
       var authorize = widget.ViewModel.Auth.Execute().ToTask();
       await CrmServerFixture.BrowseSignInAsync(new CrmAuthenticator().GetAuthorizationUri(), "alice-password");
       await authorize;
-      Assert.False(authorizeButton.IsVisible);
-      Assert.Equal(widget.ViewModel.CrmService.CrmClient.Token, (await initInfo.Context.GetStateAsync<TokenDto>())!.AccessToken);
+      var token = widget.ViewModel.CrmService.CrmClient.Token;
+      Assert.True(await EventuallyAsync(async () => !authorizeButton.IsVisible && (await initInfo.Context.GetStateAsync<TokenDto>())?.AccessToken == token));
       await widget.UpdateAsync();
       Assert.Equal(TimeSpan.FromMinutes(135), widget.ViewModel.Spent);
     }
 
     var saved = (await initInfo.Context.GetStateAsync<TokenDto>())!;
     saved.Expires = DateTime.Now.AddMinutes(-5);
-    await initInfo.Context.SetStateAsync(saved);
+    var restartInfo = await InitInfoAsync(settings, saved);
     using (var restarted = new PlannerAssignedWidget(new MvvmService(), NullLoggerFactory.Instance))
     {
-      await restarted.InitializeAsync(initInfo);
+      await restarted.InitializeAsync(restartInfo);
       Assert.False(restarted.ViewModel.RequireAuthorization);
-      Assert.NotEqual(saved.AccessToken, (await initInfo.Context.GetStateAsync<TokenDto>())!.AccessToken);
+      var refreshed = restarted.ViewModel.CrmService.CrmClient.Token;
+      Assert.NotEqual(saved.AccessToken, refreshed);
+      Assert.True(await EventuallyAsync(async () => (await restartInfo.Context.GetStateAsync<TokenDto>())!.AccessToken == refreshed));
     }
   }
 
