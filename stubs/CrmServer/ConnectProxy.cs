@@ -67,7 +67,8 @@ public sealed class ConnectProxy : IDisposable
   {
     var head = new StringBuilder();
     var buffer = new byte[1];
-    while (!head.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(buffer) == 1)
+    while (!(head.Length >= 4 && head[^4] == '\r' && head[^3] == '\n' && head[^2] == '\r' && head[^1] == '\n')
+      && await stream.ReadAsync(buffer) == 1)
       head.Append((char)buffer[0]);
     return head.ToString();
   }

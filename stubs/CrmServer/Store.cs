@@ -163,6 +163,8 @@ public sealed class Store
   /// </summary>
   public IEnumerable<JsonObject> AssignedByWeeks(DateTime dateFrom, DateTime dateTo, int? userId, int? workTypeId, int? projectId)
   {
+    var projects = Projects.ToList();
+    var allJobs = Jobs.ToList();
     for (var week = Monday(dateFrom); week <= dateTo.Date; week = week.AddDays(7))
     {
       var weekEnd = week.AddDays(6);
@@ -173,9 +175,9 @@ public sealed class Store
         .Where(a => workTypeId == null || Int(User(Int(a["userId"]))?["workTypeId"]) == workTypeId)
         .Select(a =>
         {
-          var project = Projects.First(p => Int(p["id"]) == Int(a["projectId"]));
+          var project = projects.First(p => Int(p["id"]) == Int(a["projectId"]));
           var user = User(Int(a["userId"]))!;
-          var jobs = Jobs.Where(j => Int(j["createdByUserId"]) == Int(a["userId"]) && Int(j["projectId"]) == Int(a["projectId"])
+          var jobs = allJobs.Where(j => Int(j["createdByUserId"]) == Int(a["userId"]) && Int(j["projectId"]) == Int(a["projectId"])
             && InRange(Date(j["date"]), week, weekEnd)).ToList();
           return new JsonObject
           {
