@@ -1,4 +1,5 @@
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Renvetor.Crm.ApiClient.DelmarDtos;
@@ -24,11 +25,14 @@ public sealed class CrmAuthenticator : IDisposable
   private const int ExpirationMins = 15;
 
   private HttpListener? _httpListener;
+  // The state of the last authorization address; the redirect must bring it back.
+  private string? _state;
 
   public Uri GetAuthorizationUri()
   {
+    _state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
     return new Uri($"{AuthorizationEndpoint}?client_id={Uri.EscapeDataString(ClientId)}&redirect_uri={Uri.EscapeDataString(RedirectUri)}" +
-        $"&scope=openid&response_type=code");
+        $"&scope=openid&response_type=code&state={_state}");
   }
 
   public async Task<string> GetAuthorizationCodeAsync(CancellationToken cancellationToken = default)
@@ -65,6 +69,9 @@ public sealed class CrmAuthenticator : IDisposable
 
       if (string.IsNullOrEmpty(code))
         throw new CrmException("Authorization code was not received.");
+
+      if (_state == null || queryParams["state"] != _state)
+        throw new CrmException("Authorization state does not match the sign-in request.");
 
       return code;
     }
@@ -172,6 +179,9 @@ public sealed class CrmAuthenticator : IDisposable
     
     var response = await httpClient.GetAsync(WhoAmIEndpoint, cancellationToken);
     var responseContent = await response.Content.ReadAsStringAsync(cancellationToken);
+    if (!response.IsSuccessStatusCode)
+      throw new CrmException($"WhoAmI failed with status {(int)response.StatusCode} ({response.StatusCode}): {responseContent}.");
+
     var userDto = JsonConvert.DeserializeObject<UserDto>(responseContent);
     if (userDto == null)
       throw new CrmException("Empty response from WhoAmI endpoint.");

@@ -214,6 +214,9 @@ public sealed class CrmClient : IDisposable
     }
 
     var authCode = await _authenticator.GetAuthorizationCodeAsync(cancellationToken);
+    // An empty code means the browser sign-in timed out.
+    if (string.IsNullOrEmpty(authCode))
+      throw new CrmException("The browser sign-in was not finished within 60 seconds.");
     var tokenDto = await _authenticator.ExchangeCodeAsync(authCode, cancellationToken);
     await SetTokenAsync(tokenDto, cancellationToken);
 

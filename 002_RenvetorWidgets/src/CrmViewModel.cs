@@ -60,6 +60,8 @@ public class CrmViewModel : ReactiveObject, IDisposable
     _mvvmService = mvvmService;
     _logger = logger;
     Auth = ReactiveCommand.CreateFromTask(AuthAsync);
+    // A failed sign-in (a refused page, the 60 second limit) is logged and the button stays.
+    Auth.ThrownExceptions.Subscribe(exception => _logger.LogError(exception, "CRM authorization failed."));
   }
 
   #endregion
@@ -146,9 +148,9 @@ public class CrmViewModel : ReactiveObject, IDisposable
       await CrmService.CrmClient.SetTokenAsync(token, cancellationToken);
       if (CrmService.CrmClient.IsTokenExpired)
       {
-        // An expired access token is refreshed once at start-up. An invalid refresh token throws
-        // here and stops initialization.
-        await CrmService.CrmClient.GetNewTokenAsync(cancellationToken);
+        // An expired access token is refreshed once at start-up. An invalid refresh token leaves
+        // the sign-in prompt.
+        await TryRefreshTokenAsync(cancellationToken);
       }
     }
     // Set after the refresh attempt, so a successful refresh clears the prompt.

@@ -75,7 +75,8 @@ public static class Server
       return Results.Json(tokens == null ? Refused("The refresh token is invalid or expired.") : LegacyTokens(tokens.Value));
     });
 
-    // Sign-in page: a form; its answer redirects to redirect_uri with a one-time code or an error.
+    // Sign-in page: a form; its answer redirects to redirect_uri with a one-time code or an error,
+    // and the state that the page's address brought.
     app.MapGet(SignInPath, (string redirect_uri) => Results.Content(
       $"""
       <html><body><h1>CRM sign-in</h1>
@@ -89,6 +90,8 @@ public static class Server
       var user = store.SignIn(form["login"].ToString(), form["password"].ToString());
       var query = user == null ? "error=invalid_credentials" : "code=" + store.IssueCode(user);
       var redirect = form["redirect_uri"].ToString();
+      var state = request.Query["state"].ToString();
+      query += state == "" ? "" : "&state=" + Uri.EscapeDataString(state);
       return Results.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + query);
     }).DisableAntiforgery();
 

@@ -81,6 +81,7 @@ public class ClientSignInTests
     Assert.Equal(1, client.LoggedUser!.UserId);
     Assert.True(await authenticator.VerifyAccessTokenAsync(client.Token));
     Assert.Equal("Smith", (await authenticator.GetAuthAsync(client.Token)).LastName);
+    await Assert.ThrowsAsync<CrmException>(() => authenticator.GetAuthAsync("unknown"));
 
     var oldToken = client.Token;
     await client.GetNewTokenAsync();
@@ -91,12 +92,17 @@ public class ClientSignInTests
   }
 
   [Fact]
-  public async Task ListenerReportsTheSignInPageError()
+  public async Task ListenerReportsTheSignInPageErrorAndRefusesACodeOfAnotherSignIn()
   {
     using var authenticator = new CrmAuthenticator();
     var code = authenticator.GetAuthorizationCodeAsync();
     await CrmServerFixture.BrowseSignInAsync(authenticator.GetAuthorizationUri(), "wrong");
     var error = await Assert.ThrowsAsync<CrmException>(() => code);
     Assert.Contains("invalid_credentials", error.Message);
+
+    authenticator.GetAuthorizationUri();
+    code = authenticator.GetAuthorizationCodeAsync();
+    await CrmServerFixture.BrowseSignInAsync(new CrmAuthenticator().GetAuthorizationUri(), "alice-password");
+    Assert.Contains("state", (await Assert.ThrowsAsync<CrmException>(() => code)).Message);
   }
 }

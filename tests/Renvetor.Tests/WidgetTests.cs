@@ -16,6 +16,8 @@ using Renvetor.Widgets.PlannerAssigned;
 using Renvetor.Widgets.TotalJobs;
 
 [assembly: AvaloniaTestApplication(typeof(Renvetor.Tests.WidgetTests))]
+// One UI thread for all tests: ReactiveUI's scheduler keeps the first one it meets.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Renvetor.Tests;
 
@@ -42,6 +44,20 @@ public class WidgetTests
   {
     using var client = await CrmServerFixture.SignInAsync();
     return client.GetToken();
+  }
+
+  /// <summary>
+  /// Puts first on PATH a browser opener (xdg-open) that writes the address it gets to a file, and
+  /// returns that file's path.
+  /// </summary>
+  private static string PutBrowserOnPath()
+  {
+    var folder = Directory.CreateTempSubdirectory().FullName;
+    var opener = Path.Combine(folder, "xdg-open");
+    File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" > '{folder}/address.tmp' && mv '{folder}/address.tmp' '{folder}/address'\n");
+    File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+    return Path.Combine(folder, "address");
   }
 
   /// <summary>
@@ -96,9 +112,19 @@ public class WidgetTests
       var authorizeButton = widget.CreateControl(WidgetControlTarget.Dashboard, default).GetLogicalDescendants().OfType<Button>().Single();
       Assert.True(authorizeButton.IsVisible);
 
-      var authorize = widget.ViewModel.Auth.Execute().ToTask();
-      await CrmServerFixture.BrowseSignInAsync(new CrmAuthenticator().GetAuthorizationUri(), "alice-password");
-      await authorize;
+      var openedAddress = PutBrowserOnPath();
+      async Task AuthorizeAsync(string password)
+      {
+        var authorize = widget.ViewModel.Auth.Execute().ToTask();
+        Assert.True(await EventuallyAsync(() => Task.FromResult(File.Exists(openedAddress))));
+        await CrmServerFixture.BrowseSignInAsync(new Uri(File.ReadAllText(openedAddress).Trim()), password);
+        File.Delete(openedAddress);
+        await authorize;
+      }
+      // A refused sign-in leaves the button for another try.
+      await Assert.ThrowsAsync<CrmException>(() => AuthorizeAsync("wrong"));
+      Assert.True(authorizeButton.IsVisible);
+      await AuthorizeAsync("alice-password");
       var token = widget.ViewModel.CrmService.CrmClient.Token;
       Assert.True(await EventuallyAsync(async () => !authorizeButton.IsVisible && (await initInfo.Context.GetStateAsync<TokenDto>())?.AccessToken == token));
       await widget.UpdateAsync();
@@ -123,7 +149,7 @@ public class WidgetTests
   {
     using var widget = new TotalJobsWidget(new MvvmService(), NullLoggerFactory.Instance);
     var expired = new TokenDto { AccessToken = "old", RefreshToken = "unknown", Expires = DateTime.Now.AddMinutes(-5) };
-    await Assert.ThrowsAsync<InvalidRefreshTokenCrmException>(async () => await widget.InitializeAsync(await InitInfoAsync(new CrmSettings(), expired)));
+    await widget.InitializeAsync(await InitInfoAsync(new CrmSettings(), expired));
     Assert.True(widget.ViewModel.RequireAuthorization);
   }
 
