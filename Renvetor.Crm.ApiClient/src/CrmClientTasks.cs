@@ -22,7 +22,7 @@ public class CrmClientTasks
     /// Search tasks.
     /// </summary>
     public async Task<ICollection<TaskDto>> SearchTasksAsync(int? pushedToId, bool? isActive = true, int offset = 0,
-        int limit = 10000, CancellationToken cancellationToken = default)
+        int limit = CrmClient.MaximumRows, CancellationToken cancellationToken = default)
     {
         // Offset and limit are always sent, so with the defaults at most 10000 tasks come back per
         // call and callers must page for more.
@@ -74,7 +74,7 @@ public class CrmClientTasks
     /// Gets all jobs described by parameters.
     /// </summary>
     public async Task<ICollection<JobDto>> SearchJobsAsync(DateTime start, DateTime end, int? userId = null,
-        int? projectId = null, int offset = 0, int limit = 10000,
+        int? projectId = null, int offset = 0, int limit = CrmClient.MaximumRows,
         CancellationToken cancellationToken = default)
     {
         // Both ends are truncated to the date, so time-of-day in start or end has no effect on the

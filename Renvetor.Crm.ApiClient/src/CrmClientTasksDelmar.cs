@@ -23,7 +23,7 @@ public class CrmClientTasksDelmar
     /// Search tasks.
     /// </summary>
     public async Task<IReadOnlyList<TaskDto>> SearchTasksAsync(int[]? ids = null, int? assigneeUserId = null, bool? isCompleted = null,
-        int offset = 0, int limit = 10000, CancellationToken cancellationToken = default)
+        int offset = 0, int limit = CrmClient.MaximumRows, CancellationToken cancellationToken = default)
     {
         // The trailing slash is part of the path these endpoints expect, kept as written.
         var request = _crmClient.CreateRequest("api/v1/tasks/");
@@ -58,7 +58,7 @@ public class CrmClientTasksDelmar
     /// Gets all jobs described by parameters.
     /// </summary>
     public async Task<ICollection<JobDto>> SearchJobsAsync(DateTime start, DateTime end, int[]? userId = null,
-        int? projectId = null, int offset = 0, int limit = 10000,
+        int? projectId = null, int offset = 0, int limit = CrmClient.MaximumRows,
         CancellationToken cancellationToken = default)
     {
         var request = _crmClient.CreateRequest("api/v1/jobs/");
