@@ -41,10 +41,8 @@ public sealed class CrmAuthenticator : IDisposable
       throw new InvalidOperationException("Authorization code request is already in progress.");
 
     _httpListener = new HttpListener();
-    var address = "http://localhost:5555/";
-    // HttpListener requires prefixes to end with a slash; this must match the host and port in
-    // RedirectUri.
-    _httpListener.Prefixes.Add(address); // Must end with a slash
+    // HttpListener requires prefixes to end with a slash.
+    _httpListener.Prefixes.Add(RedirectUri + "/");
     _httpListener.Start();
 
     try
