@@ -1,8 +1,3 @@
-#region Using Directives
-
-
-#endregion
-
 namespace Renvetor.Crm.ApiClient.LegacyDtos;
 
 /// <summary>
