@@ -125,8 +125,8 @@ namespace Renvetor.Widgets.DataService
         {
             _logger.LogDebug("Getting planner assigned projects for user {UserId} and date {Date}.", _settings.UserId, date);
 
-            var startOfWeek = date.GetStartOfPeriod(Tools.Common.Utils.DateTimePeriod.Weekly, CultureInfoRu);
-            var endOfWeek = date.GetEndOfPeriod(Tools.Common.Utils.DateTimePeriod.Weekly, CultureInfoRu);
+            var startOfWeek = date.GetStartOfPeriod(DateTimePeriod.Weekly, CultureInfoRu);
+            var endOfWeek = date.GetEndOfPeriod(DateTimePeriod.Weekly, CultureInfoRu);
 
             var assigned = (await CrmClient.ProjectsAssigned.GetProjectAssignedByWeeksAsync(
                     startOfWeek,
@@ -140,7 +140,7 @@ namespace Renvetor.Widgets.DataService
                 {
                     ProjectId = r.ProjectId,
                     ProjectName = r.ProjectName,
-                    AssignedHours = (decimal)r.AssignedHours,
+                    AssignedHours = r.AssignedHours,
                     SpentHours = r.SpentMinutes.GetValueOrDefault() / 60m
                 })
                 .OrderByDescending(r => r.AssignedHours)
